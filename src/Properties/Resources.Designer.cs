@@ -685,7 +685,7 @@ namespace PF520USBApp.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Now Downloading File {0} of {1}{2}.
+        ///   Looks up a localized string similar to Now Downloading File {0} of {1}.
         /// </summary>
         internal static string NowDownloadingItemX0OfX1 {
             get {
@@ -703,7 +703,7 @@ namespace PF520USBApp.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Now Flashing File {0} of {1}{2}....
+        ///   Looks up a localized string similar to Now Flashing File {0} of {1}.
         /// </summary>
         internal static string NowFlashingItemX0OfX1 {
             get {
@@ -721,7 +721,7 @@ namespace PF520USBApp.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Now Uploading Drive Configuration File {0} of {1}{2}....
+        ///   Looks up a localized string similar to Now Uploading Drive Configuration File {0} of {1}.
         /// </summary>
         internal static string NowUploadingItemX0OfX1 {
             get {
