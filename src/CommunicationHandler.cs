@@ -313,7 +313,7 @@ namespace PF520USBApp
         // Sends reset command to the connected device.
         public MessageResult SendResetDevice(byte port)
         {
-            MessageResult retResult = DriveMessages.SendReset(0);
+            MessageResult retResult = DriveMessages.SendReset(port);
             if (retResult == MessageResult.Failure)
             {
                 HandleFailedOperation(String.Format(CultureInfo.CurrentCulture,
@@ -324,8 +324,8 @@ namespace PF520USBApp
                 MessageResult lastResult = MessageResult.Failure;
                 int count = 0;
                 // Wait for device to reset
-                ReportStatusSynchronous(count,
-                                Resources.WaitingForReconnectFollowingReset);
+                ReportStatusSynchronous(count, String.Format(CultureInfo.CurrentCulture,
+                                Resources.WaitingForReconnectFollowingReset, port));
                 // Polls every 2 seconds until the device answers a test or cancellation is
                 // requested; a cancelled wait returns Failure.
                 while (lastResult == MessageResult.Failure && !cancellationPending)
@@ -653,6 +653,7 @@ namespace PF520USBApp
                             (lastParamRead + 1) / 14, numParameters / 14);
                         ReportStatusSynchronous((ushort)(lastParamRead - lastChecked),
                                                                                 status);
+                        lastChecked = lastParamRead;
                     }
                 }
                 else
@@ -774,7 +775,8 @@ namespace PF520USBApp
                 }
                 else if (blobLength != (uint)blob.Count * (FlashBlockSize + 1))
                 {
-                    HandleFailedOperation(Resources.DlxSizeMismatch);
+                    HandleFailedOperation(String.Format(CultureInfo.CurrentCulture,
+                        Resources.DlxSizeMismatch, blob.Count * (FlashBlockSize + 1), blobLength));
                     return MessageResult.Failure;
                 }
                 else
@@ -1004,7 +1006,7 @@ namespace PF520USBApp
                 if (!cancellationPending)
                 {
                     MessageResult retResult =
-                        DriveMessages.SendFlashTransfer(0, sendOffset * FlashBlockSize, inData);
+                        DriveMessages.SendFlashTransfer(port, sendOffset * FlashBlockSize, inData);
 
                     if (retResult == MessageResult.Failure)
                     {

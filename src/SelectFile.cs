@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
 using PF520USBApp.Properties;
@@ -270,8 +271,8 @@ namespace PF520USBApp
                 {
                     foreach (var file in this.filesList)
                     {
-                        // Flash files get a drive or peripheral prefix so the user can tell which
-                        // target each one updates.
+                        // Flash files get a drive or peripheral family and brand after their
+                        // description so the user can tell which target each one updates.
                         if (this.FileExtension.Equals("*.nvs"))
                         {
                             // Anything not matching the drive's product code and vendor id is
@@ -279,11 +280,11 @@ namespace PF520USBApp
                             // narrowed the list.
                             if (file.FlashProductCode == this.connectedDevice.DriveFamily && file.FlashVendorId == this.connectedDevice.DriveBrand)
                             {
-                                this.listBox1.Items.Add(Resources.DriveListboxPrefix + file.FileDescription);
+                                this.listBox1.Items.Add(file.FileDescription + string.Format(CultureInfo.CurrentCulture, Resources.DriveListboxPrefix, file.FlashProductCode, file.FlashVendorId));
                             }
                             else
                             {
-                                this.listBox1.Items.Add(Resources.PeripheralListboxPrefix + file.FileDescription);
+                                this.listBox1.Items.Add(file.FileDescription + string.Format(CultureInfo.CurrentCulture, Resources.PeripheralListboxPrefix, file.FlashProductCode, file.FlashVendorId));
                             }
                         }
                         else
