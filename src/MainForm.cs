@@ -59,6 +59,29 @@ namespace PF520USBApp
         }
 
         /// <summary>
+        /// Closing while an upload runs asks first; Yes cancels the upload.
+        /// </summary>
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            base.OnFormClosing(e);
+            if (this.uploadProgress1.IsPerformingOperation)
+            {
+                using (var cancelDialog = new CancelDialog(Resources.CancelUploadConfimMessage, Resources.CancelConfirmTitle))
+                {
+                    cancelDialog.ShowDialog(this);
+                    if (cancelDialog.Response == DialogResult.Yes)
+                    {
+                        this.uploadProgress1.CancelOperation();
+                    }
+                    else
+                    {
+                        e.Cancel = true;
+                    }
+                }
+            }
+        }
+
+        /// <summary>
         /// Looks for the drive again when Windows reports a device change.
         /// </summary>
         protected override void WndProc(ref Message m)
