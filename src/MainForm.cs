@@ -24,8 +24,8 @@ namespace PF520USBApp
             var menu = new MenuStrip();
             var software = new ToolStripMenuItem("&Software");
             software.DropDownItems.Add("&Upload", null, (sender, e) => this.Upload());
-            software.DropDownItems.Add("&Download", null, (sender, e) => this.ShowDialogWhenConnected(new DownloadDialog { ConnectedDevice = this.connectedDevice }));
-            software.DropDownItems.Add("&Flash", null, (sender, e) => this.ShowDialogWhenConnected(new FlashDialog { ConnectedDevice = this.connectedDevice }));
+            software.DropDownItems.Add("&Download", null, (sender, e) => this.ShowDialogWhenConnected(() => new DownloadDialog { ConnectedDevice = this.connectedDevice }));
+            software.DropDownItems.Add("&Flash", null, (sender, e) => this.ShowDialogWhenConnected(() => new FlashDialog { ConnectedDevice = this.connectedDevice }));
             menu.Items.Add(software);
 
             this.statusLabel.Name = "statusLabel";
@@ -98,6 +98,12 @@ namespace PF520USBApp
         /// </summary>
         private void FindDrive()
         {
+            // The drive found before is closed, so each search holds one open device.
+            if (DriveMessages.HidDevice != null)
+            {
+                DriveMessages.HidDevice.Dispose();
+            }
+
             DriveMessages.InitHidClass(
                 Convert.ToUInt16(ConfigurationManager.AppSettings["UsbVendorId"], 16),
                 Convert.ToUInt16(ConfigurationManager.AppSettings["UsbProductId"], 16));
@@ -141,11 +147,11 @@ namespace PF520USBApp
             return this.connectedDevice.Connected;
         }
 
-        private void ShowDialogWhenConnected(Form dialog)
+        private void ShowDialogWhenConnected(Func<Form> createDialog)
         {
-            using (dialog)
+            if (this.CheckConnected())
             {
-                if (this.CheckConnected())
+                using (Form dialog = createDialog())
                 {
                     dialog.ShowDialog(this);
                 }
