@@ -527,7 +527,7 @@ namespace PF520USBApp
                 // contents as they were.
                 data.Clear();
                 uint blobSizeInBytes = 0;
-                retMessageResult = DriveMessages.SendReadDlxBlobSize(0,
+                retMessageResult = DriveMessages.SendReadDlxBlobSize(port,
                                             out blobSizeInBytes);
                 if (retMessageResult == MessageResult.Failure)
                 {
@@ -766,7 +766,7 @@ namespace PF520USBApp
             if (productSupportsDlx == true)
             {
                 uint blobLength = 0;
-                MessageResult result = DriveMessages.SendReadDlxBlobSize(0,
+                MessageResult result = DriveMessages.SendReadDlxBlobSize(port,
                                                 out blobLength);
                 if (result == MessageResult.Failure)
                 {

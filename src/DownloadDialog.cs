@@ -76,12 +76,13 @@ namespace PF520USBApp
             selectFile1.ChangeLocationLabel(Properties.Resources.ConfigurationFileLocation);
         }
 
-        protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
+        protected override void OnFormClosed(FormClosedEventArgs e)
         {
-            base.OnClosing(e);
+            base.OnFormClosed(e);
 
-            // Unsubscribes so the device details object, which can outlive the dialog, does not
-            // keep calling into a closed form.
+            // Unsubscribes once the dialog has closed (a declined cancel keeps it open), so the
+            // device details object, which can outlive the dialog, does not keep calling into a
+            // closed form.
             connectedDevice.DeviceInformationChanged -= new EventHandler<DeviceInformationEventArgs>(ConnectedDevice_DeviceInformationChanged);
         }
 
@@ -123,6 +124,8 @@ namespace PF520USBApp
                         e.Cancel = true;
                     }
                 }
+
+                cancelDialog.Dispose();
             }
         }
 

@@ -112,14 +112,14 @@ namespace PF520USBApp
 		#region Methods
 
 		/// <summary>
-		/// Raises the <see cref="Form.OnClosing(System.ComponentModel.CancelEventArgs)"></see> event.
+		/// Raises the <see cref="Form.FormClosed"></see> event.
 		/// </summary>
-		/// <param name="e">A <see cref="CancelEventArgs"></see> that contains the event data.</param>
-		protected override void OnClosing(CancelEventArgs e)
+		/// <param name="e">A <see cref="FormClosedEventArgs"></see> that contains the event data.</param>
+		protected override void OnFormClosed(FormClosedEventArgs e)
 		{
-			base.OnClosing(e);
-			// Unhooks the handler that OnLoad attached so the device no longer holds a reference
-			// to a closed dialog.
+			base.OnFormClosed(e);
+			// Unhooks the handler that OnLoad attached once the dialog has closed (a declined
+			// cancel keeps it open), so the device no longer holds a reference to a closed dialog.
 			this.connectedDevice.DeviceInformationChanged -= this.ConnectedDevice_DeviceInformationChanged;
 		}
 
@@ -151,6 +151,8 @@ namespace PF520USBApp
 						e.Cancel = true;
 					}
 				}
+
+				this.cancelDialog.Dispose();
 			}
 		}
 
@@ -198,6 +200,8 @@ namespace PF520USBApp
 					{
 						this.selectFile1.FolderLocation = keyValue + @"0001\0094\" + directory;
 					}
+
+					registryKey.Close();
 				}
 			}
 		}
@@ -226,8 +230,8 @@ namespace PF520USBApp
 			this.tabControl1.SelectedTab = this.tabSelectFile;
 			this.btnBack.Enabled = false;
 			this.btnNext.Text = Resources.NextText;
-			// Next stays disabled until a file is selected.
-			this.btnNext.Enabled = this.selectFile1.SelectedFile != null;
+			// Next stays disabled until a file with a description is selected.
+			this.btnNext.Enabled = this.selectFile1.SelectedFile != null && !string.IsNullOrEmpty(this.selectFile1.SelectedFile.FileDescription);
 		}
 
 		protected override void Dispose(bool disposing)

@@ -40,12 +40,14 @@ namespace PF520USBApp
                     }
                     catch (XmlException)
                     {
-                        Stream test = File.OpenRead(value);
-                        // The fallback detects the encoding from a byte order mark; a parse error
-                        // here is not caught.
-                        StreamReader sReader = new StreamReader(test, true);
-                        string xml = sReader.ReadToEnd();
-                        document.Load(new StringReader(xml));
+                        using (Stream test = File.OpenRead(value))
+                        using (StreamReader sReader = new StreamReader(test, true))
+                        {
+                            // The fallback detects the encoding from a byte order mark; a parse
+                            // error here is not caught.
+                            string xml = sReader.ReadToEnd();
+                            document.Load(new StringReader(xml));
+                        }
                     }
                 }
             }

@@ -62,6 +62,40 @@ namespace PF520USBApp.Tests
         }
 
         [Fact]
+        public void ThePeripheralsDlxDataGoesToThePeripheral()
+        {
+            using (var drive = new DriveStandIn(editState: UploadTests.PeripheralWithDlx))
+            {
+                // One section, the peripheral's size: the drive holds two.
+                var blob = new DeviceDetails { HasPeripheral = true };
+                blob.PeripheralDLXBlob.Add(Enumerable.Repeat((byte)0xBB, 58).ToArray());
+                Assert.Equal(string.Empty, DownloadPeripheral(drive, blob));
+                Assert.Contains("port 1 write DLX section 0\n", drive.Log);
+
+                // A 130-byte message goes in three CIP fragments.
+                var messages = new DeviceDetails { HasPeripheral = true };
+                messages.PeripheralDLXMessages.Add(new byte[130]);
+                Assert.Equal(string.Empty, DownloadPeripheral(drive, messages));
+                Assert.Contains("port 1 CIP send fragment 2\n", drive.Log);
+            }
+        }
+
+        private static string DownloadPeripheral(DriveStandIn drive, DeviceDetails details)
+        {
+            string path = Path.Combine(drive.Folder, "peripheral.pf5");
+            using (var writer = new PF5XmlWriter(path))
+            {
+                writer.WriteEntireXml(details, UploadDownloadOptions.Peripheral);
+            }
+
+            using (var download = new DownloadProgress { DownloadFile = new FileData(path), SelectedOptions = UploadDownloadOptions.Peripheral })
+            using (DriveStandIn.Host(download))
+            {
+                return DriveStandIn.Run(download);
+            }
+        }
+
+        [Fact]
         public void DlxDataOfAnotherSizeFailsTheDownloadAndResetsTheParameters()
         {
             using (var drive = new DriveStandIn())

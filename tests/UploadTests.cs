@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Windows.Forms;
 using PF520USBApp.Upload;
 using Xunit;
 
@@ -16,6 +17,14 @@ namespace PF520USBApp.Tests
         internal static IEnumerable<string> Describe(IEnumerable<Parameter> parameters)
         {
             return parameters.Select(p => p.Number + "=" + p.Value);
+        }
+
+        /// <summary>
+        /// Gives the peripheral of the example state one DLX section of its own (the drive has two).
+        /// </summary>
+        internal static string PeripheralWithDlx(string state)
+        {
+            return state.Replace("\"0x4021\": 1},", "\"0x4021\": 3}, \"dlx\": \"" + string.Concat(Enumerable.Repeat("5A", 58)) + "\",");
         }
 
         [Fact]
@@ -39,6 +48,49 @@ namespace PF520USBApp.Tests
                 Assert.Equal(Enumerable.Range(0, 116).Select(i => (byte)i), file.DriveDLXBlob.SelectMany(section => section));
                 Assert.Equal(Enumerable.Range(1, 5).Select(n => n + "=" + (500 + n)), Describe(file.PeripheralParameters));
                 Assert.Equal(new[] { "Comm:4,5" }, file.PeripheralCustomGroups.Select(Describe));
+            }
+        }
+
+        [Fact]
+        public void APeripheralWithDlxHasItsOwnDlxDataUploaded()
+        {
+            using (var drive = new DriveStandIn(editState: PeripheralWithDlx))
+            using (var form = new MainForm())
+            {
+                form.Show();
+                var upload = form.Controls.OfType<UploadProgress>().Single();
+                upload.UploadPath = Path.Combine(drive.Folder, "upload.pf5");
+                upload.SelectedOptions = UploadDownloadOptions.Peripheral;
+
+                Assert.Equal(string.Empty, DriveStandIn.Run(upload));
+                Assert.Equal(Enumerable.Repeat((byte)0x5A, 58), new PF5XMLReader(upload.UploadPath).GetDeviceInfo().PeripheralDLXBlob.SelectMany(section => section));
+            }
+        }
+
+        [Fact]
+        public void AFileThatCannotBeWrittenIsReportedAndFailsTheUpload()
+        {
+            using (var drive = new DriveStandIn())
+            using (var upload = new UploadProgress())
+            using (DriveStandIn.Host(upload))
+            {
+                // A folder cannot be written as a file.
+                upload.UploadPath = drive.Folder;
+                upload.SelectedOptions = UploadDownloadOptions.Peripheral;
+
+                // Makes a window used from another thread than its own throw, as Windows does
+                // under a debugger.
+                Control.CheckForIllegalCrossThreadCalls = true;
+                try
+                {
+                    Assert.EndsWith("File location: " + drive.Folder + "\n", DriveStandIn.Run(upload));
+                }
+                finally
+                {
+                    Control.CheckForIllegalCrossThreadCalls = false;
+                }
+
+                Assert.Equal("The upload operation has failed.", upload.Controls["statusLabel"].Text);
             }
         }
 

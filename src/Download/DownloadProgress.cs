@@ -143,7 +143,7 @@ namespace PF520USBApp.Download
                 }
                 else if (this.DownloadFile.FileDeviceDetails.PeripheralDLXMessages.Count > 0)
                 {
-                    result = DriveCommunication.DownloadDLXBlob(this.DownloadFile.FileDeviceDetails.PeripheralDLXMessages, DeviceType.Peripheral);
+                    result = DriveCommunication.DownloadDLXMessages(this.DownloadFile.FileDeviceDetails.PeripheralDLXMessages, DeviceType.Peripheral);
                 }
 
                 if (this.BackgroundWorker.CancellationPending || (result == MessageResult.Failure))

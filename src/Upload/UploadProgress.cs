@@ -258,14 +258,15 @@ namespace PF520USBApp.Upload
             {
                 if (this.WriteXML(this.ConnectedDevice) == MessageResult.Failure)
                 {
-                    dialogResult = MessageBox.Show(
+                    // This runs on the worker thread, so the message box is shown through Invoke.
+                    this.Invoke(new MethodInvoker(delegate() { dialogResult = MessageBox.Show(
                         this,
-                        Properties.Resources.CouldNotWriteUploadedData,
+                        string.Format(CultureInfo.CurrentCulture, Properties.Resources.CouldNotWriteUploadedData, this.uploadPath),
                         Properties.Resources.UnableToWriteTitle,
                         MessageBoxButtons.RetryCancel,
                         MessageBoxIcon.Stop,
                         MessageBoxDefaultButton.Button1,
-                        0);
+                        0); }));
                 }
                 else
                 {
@@ -313,6 +314,26 @@ namespace PF520USBApp.Upload
                 if (productSupportsGroups)
                 {
                     result = this.DriveCommunication.UploadCustomGroups(this.ConnectedDevice.PeripheralCustomGroups, (byte)Memory.Peripheral);
+                }
+
+                if (this.BackgroundWorker.CancellationPending || result == MessageResult.Failure)
+                {
+                    e.Cancel = true;
+
+                    this.CancelOperation();
+
+                    return;
+                }
+
+                bool productSupportsDLX = CommunicationHandler.ProductSupportsOption(
+                    true,
+                    (int)ConfigOptions.DLX,
+                    (int)Memory.Peripheral);
+
+                // The peripheral's DLX data is read whenever it has DLX, as its size is counted.
+                if (productSupportsDLX)
+                {
+                    result = this.DriveCommunication.UploadDLXBlob(this.ConnectedDevice.PeripheralDLXBlob, (byte)Memory.Peripheral);
                 }
 
                 if (this.BackgroundWorker.CancellationPending || result == MessageResult.Failure)
