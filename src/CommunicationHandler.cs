@@ -438,7 +438,7 @@ namespace PF520USBApp
                     }
 
                     // Since this is called right after read of name, we know we are at the same drive
-                    ushort[] numbersOfParametersAddress = new ushort[]{(ushort)((ushort)Addresses.CustomGroup1Name - (i * 0x100))};
+                    ushort[] numbersOfParametersAddress = new ushort[]{(ushort)((ushort)Addresses.NumParametersInCustomGroup1 - (i * 0x100))};
                     ushort[] numbersOfParametersInGroup;
                     result = DriveMessages.SendReadRegisters(port,
                                                 numbersOfParametersAddress,
@@ -450,13 +450,9 @@ namespace PF520USBApp
                         return MessageResult.Failure;
                     }
 
-                    ushort numOfParameters = (ushort)numbersOfParametersInGroup[0];
+                    ushort numOfParameters = numbersOfParametersInGroup[0];
                     for (ushort j = 0; j < numOfParameters; j++)
                     {
-                        if (CancellationPending)
-                        {
-                            return MessageResult.Failure;
-                        }
                         if (CancellationPending)
                         {
                             return MessageResult.Failure;
@@ -468,10 +464,10 @@ namespace PF520USBApp
                         // 0x3f01 - i*0x100 + j, e.g. group 1 slot 2 is 0x3e03.
                         parameterAddresses[0] = (ushort)((ushort)Addresses.Parameter1InCustomGroup1 -
                                                           (i * 0x100) + j);
-                        ushort[] parameternumberInGroup2;
+                        ushort[] parameterNumberInGroup;
                         result = DriveMessages.SendReadRegisters(port,
                                                     parameterAddresses,
-                                                    out parameternumberInGroup2);
+                                                    out parameterNumberInGroup);
                         if (result == MessageResult.Failure)
                         {
                             HandleFailedOperation(String.Format(CultureInfo.CurrentCulture,
@@ -482,9 +478,9 @@ namespace PF520USBApp
                         {
                             // A zero entry ends the group; setting j to the count exits the loop
                             // so later slots are not read.
-                            if (parameternumberInGroup2[0] != 0)
+                            if (parameterNumberInGroup[0] != 0)
                             {
-                                group.Parameters.Add(parameternumberInGroup2[0]);
+                                group.Parameters.Add(parameterNumberInGroup[0]);
                             }
                             else
                             {
@@ -607,10 +603,6 @@ namespace PF520USBApp
                 {
                     return MessageResult.Failure;
                 }
-                if (CancellationPending)
-                {
-                    return MessageResult.Failure;
-                }
 
                 List<Parameter> retParameters = new List<Parameter>();
 
@@ -636,7 +628,7 @@ namespace PF520USBApp
                         done = true;
                         // Once done, the progress count jumps to the total parameter count so the
                         // last report covers the remaining items.
-                        lastParamRead = ushort.Parse(numParameters.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
+                        lastParamRead = (ushort)numParameters;
                         string status = String.Format(CultureInfo.CurrentCulture,
                             Resources.UploadingDriveParameterBlockX0OfX1,
                             (lastParamRead + 1) / 14, numParameters / 14);
@@ -647,7 +639,7 @@ namespace PF520USBApp
                     {
                         // Setup for next read.
 
-                        lastParamRead = (ushort)retParameters[13].Number;
+                        lastParamRead = retParameters[13].Number;
                         string status = String.Format(CultureInfo.CurrentCulture,
                             Resources.UploadingDriveParameterBlockX0OfX1,
                             (lastParamRead + 1) / 14, numParameters / 14);
@@ -712,11 +704,6 @@ namespace PF520USBApp
                     int j = 0;
                     foreach (ushort parameterNumber in group.Parameters)
                     {
-                        if (CancellationPending)
-                        {
-                            return MessageResult.Failure;
-                        }
-
                         if (CancellationPending)
                         {
                             return MessageResult.Failure;
@@ -855,34 +842,32 @@ namespace PF520USBApp
                     {
                         return MessageResult.Failure;
                     }
+                    string status = String.Format(CultureInfo.CurrentCulture,
+                        Resources.DownloadingDlxDataX0OfX11, i, messages.Count);
+                    ReportStatusSynchronous(1, status);
+                    // The chunk index restarts at 0 for every message.
+                    UInt16 cipMsgIndex = 0;
+                    // Each message is split into chunks of 60 (0x3C) bytes; a 130-byte message
+                    // is sent as 60, 60 and 10 bytes with indices 0, 1, 2.
+                    for (int j = 0; j < data.Length; j += 60)
                     {
-                        string status = String.Format(CultureInfo.CurrentCulture,
-                            Resources.DownloadingDlxDataX0OfX11, i, messages.Count);
-                        ReportStatusSynchronous(1, status);
-                        // The chunk index restarts at 0 for every message.
-                        UInt16 cipMsgIndex = 0;
-                        // Each message is split into chunks of 60 (0x3C) bytes; a 130-byte message
-                        // is sent as 60, 60 and 10 bytes with indices 0, 1, 2.
-                        for (int j = 0; j < data.Length; j += 60)
-                        {
-                            int length = Math.Min(0x3C, data.Length - j);
-                            byte[] cmdData = new byte[length];
-                            Array.Copy(data, j, cmdData, 0, length);
-                            retResult = DriveMessages.SendSendCip(port, cipMsgIndex, cmdData);
+                        int length = Math.Min(0x3C, data.Length - j);
+                        byte[] cmdData = new byte[length];
+                        Array.Copy(data, j, cmdData, 0, length);
+                        retResult = DriveMessages.SendSendCip(port, cipMsgIndex, cmdData);
 
-                            if (retResult.Equals(MessageResult.Failure))
-                            {
-                                HandleFailedOperation(Resources.FailedCipMessageDownload);
-                                return MessageResult.Failure;
-                            }
-                            cipMsgIndex++;
-                            if (CancellationPending)
-                            {
-                                return MessageResult.Failure;
-                            }
+                        if (retResult.Equals(MessageResult.Failure))
+                        {
+                            HandleFailedOperation(Resources.FailedCipMessageDownload);
+                            return MessageResult.Failure;
                         }
-                        i++;
+                        cipMsgIndex++;
+                        if (CancellationPending)
+                        {
+                            return MessageResult.Failure;
+                        }
                     }
+                    i++;
                 }
             }
             else
@@ -992,7 +977,7 @@ namespace PF520USBApp
 
             foreach (byte[] inData in data)
             {
-                DateTime cur = DateTime.Now; TimeSpan span = cur.Subtract(lastReportTime);
+                TimeSpan span = DateTime.Now.Subtract(lastReportTime);
                 // Progress is reported at most about every 100 ms; blockCountDiff holds the blocks
                 // sent since the last report so none are lost.
                 if (span.TotalMilliseconds > 100)
