@@ -179,7 +179,7 @@ namespace PF520USBApp
                 {
                     break;
                 }
-                parameters.Add(new Parameter(BitConverter.ToUInt16(readData, ParametersIndex + (index * 4)), BitConverter.ToUInt16(readData, ParametersIndex + 2 + (index * 4))));
+                parameters.Add(new Parameter(parameterNumber, BitConverter.ToUInt16(readData, ParametersIndex + 2 + (index * 4))));
             }
             
             return MessageResult.Success;
@@ -222,7 +222,7 @@ namespace PF520USBApp
 	        }
             s_hidDevice.Write(ReadRegisterReportId, data.ToArray());
             byte[] readData = s_hidDevice.Read();
-            if (readData == null || readData[0] != port || readData[1] != 0)
+            if (readData == null || readData[PortIndex] != port || readData[PaddingIndex] != 0)
             {
                 values = null;
                 return MessageResult.Failure;
@@ -281,7 +281,7 @@ namespace PF520USBApp
             byte[] readData = s_hidDevice.Read();
             // Success only means the port and padding were echoed. No written value is read back
             // here.
-            if (readData == null || readData[0] != port || readData[1] != 0)
+            if (readData == null || readData[PortIndex] != port || readData[PaddingIndex] != 0)
             {
                 return MessageResult.Failure;
             }
@@ -1183,15 +1183,15 @@ namespace PF520USBApp
             /// <returns></returns>
             int System.Collections.IComparer.Compare(object a, object b)
             {
-                FileData FileDataA = (FileData)a;
-                FileData FileDataB = (FileData)b;
+                FileData fileDataA = (FileData)a;
+                FileData fileDataB = (FileData)b;
                 // If either description is null, the two files compare as equal. Their relative
                 // order is then left to the sort.
-                if (FileDataA.FileDescription != null && FileDataB.FileDescription != null)
+                if (fileDataA.FileDescription != null && fileDataB.FileDescription != null)
                 {
                     // Uses current-culture ordering, so the sort order can vary with the user's
                     // locale.
-                    return string.Compare(FileDataA.FileDescription, FileDataB.FileDescription, StringComparison.CurrentCulture);
+                    return string.Compare(fileDataA.FileDescription, fileDataB.FileDescription, StringComparison.CurrentCulture);
                 }
                 else
                 {

@@ -64,7 +64,7 @@ namespace PF520USBApp
                 }
                 else
                 {
-                    interfaceDetail.cbSize = (int)Marshal.SystemDefaultCharSize + 4;
+                    interfaceDetail.cbSize = Marshal.SystemDefaultCharSize + 4;
                 }
 
                 // Starts at -1 so the increment at the top of the loop makes the first index
@@ -145,9 +145,9 @@ namespace PF520USBApp
 
                         if (NativeMethods.HidD_GetAttributes(devFile, ref attrBuffer))
                         {
-                            hidDetails.PID = (ushort)attrBuffer.ProductID;
-                            hidDetails.VID = (ushort)attrBuffer.VendorID;
-                            hidDetails.VersionNumber = (ushort)attrBuffer.VersionNumber;
+                            hidDetails.PID = attrBuffer.ProductID;
+                            hidDetails.VID = attrBuffer.VendorID;
+                            hidDetails.VersionNumber = attrBuffer.VersionNumber;
                         }
 
                         // One 126-byte buffer is allocated once and reused for all three strings

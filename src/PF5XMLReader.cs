@@ -40,8 +40,8 @@ namespace PF520USBApp
                     }
                     catch (XmlException)
                     {
-                        using (Stream test = File.OpenRead(value))
-                        using (StreamReader sReader = new StreamReader(test, true))
+                        using (Stream stream = File.OpenRead(value))
+                        using (StreamReader sReader = new StreamReader(stream, true))
                         {
                             // The fallback detects the encoding from a byte order mark; a parse
                             // error here is not caught.
@@ -260,10 +260,10 @@ namespace PF520USBApp
                 for (int i = 0; i < input.Length; i += 58)
                 {
                     int length = Math.Min(58, input.Length - i);
-                    byte[] testBlock = new byte[length];
-                    Array.Copy(input, i, testBlock, 0, length);
+                    byte[] block = new byte[length];
+                    Array.Copy(input, i, block, 0, length);
 
-                    chunks.Add(testBlock);
+                    chunks.Add(block);
                 }
 
                 return chunks;
@@ -339,12 +339,12 @@ namespace PF520USBApp
                 // throws InvalidCastException.
                 foreach (XmlElement theChild in testNode.ChildNodes)
                 {
-                    Parameter test = new Parameter();
+                    Parameter parameter = new Parameter();
                     // Instance is required; a missing attribute gives an empty string, which
                     // UInt16.Parse rejects.
-                    test.Number = UInt16.Parse(theChild.GetAttribute("Instance"), CultureInfo.InvariantCulture);
-                    test.Value = UInt16.Parse(theChild.InnerText, CultureInfo.InvariantCulture);
-                    parameters.Add(test);
+                    parameter.Number = UInt16.Parse(theChild.GetAttribute("Instance"), CultureInfo.InvariantCulture);
+                    parameter.Value = UInt16.Parse(theChild.InnerText, CultureInfo.InvariantCulture);
+                    parameters.Add(parameter);
                 }
             }
 
