@@ -201,8 +201,8 @@ namespace PF520USBApp
             string warnMsg = this.BuildWarningMessage(options);
             if (String.IsNullOrEmpty(warnMsg) == false)
             {
-                DialogResult test = MessageBox.Show(this, warnMsg, Properties.Resources.MismatchWarning, MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
-                if (test == DialogResult.Cancel)
+                DialogResult result = MessageBox.Show(this, warnMsg, Properties.Resources.MismatchWarning, MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
+                if (result == DialogResult.Cancel)
                 {
                     cancelDownload = true;
                 }

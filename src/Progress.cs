@@ -348,24 +348,24 @@ namespace PF520USBApp
         {
             if (this.BackgroundWorker.WorkerReportsProgress)
             {
-                int valueReferenced = 0;
+                int itemsReported = 0;
 
                 do
                 {
-                    if (e.ItemsRead - valueReferenced > 100)
+                    if (e.ItemsRead - itemsReported > 100)
                     {
                         this.backgroundWorker.ReportProgress(100, e.StatusMessage);
 
-                        valueReferenced += 100;
+                        itemsReported += 100;
                     }
                     else
                     {
-                        this.backgroundWorker.ReportProgress(e.ItemsRead - valueReferenced, e.StatusMessage);
+                        this.backgroundWorker.ReportProgress(e.ItemsRead - itemsReported, e.StatusMessage);
 
-                        valueReferenced = e.ItemsRead;
+                        itemsReported = e.ItemsRead;
                     }
                 }
-                while (valueReferenced < e.ItemsRead);
+                while (itemsReported < e.ItemsRead);
             }
         }
 

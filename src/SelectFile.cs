@@ -238,12 +238,10 @@ namespace PF520USBApp
                         // unreadable file does not stop the scan.
                         unverifiedFiles.Add(new FileData(item));
                     }
-#pragma warning disable 0168
-                    catch (Exception exe)
+                    catch (Exception)
                     {
                         // Do not do anything here. This file is probably not valid.
                     }
-#pragma warning restore 0168
                 }
 
                 // Verify that the stored files are valid for the device you are trying to flash or upload\download.
