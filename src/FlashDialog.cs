@@ -498,14 +498,12 @@ namespace PF520USBApp
 			{
 				// The minor revision is read as thousandths, so major 2 and minor 5 show as
 				// "2.005".
-				decimal version = this.connectedDevice.DriveMajorRev + (this.connectedDevice.DriveMinorRev / (decimal)1000.0);
-				this.flashConfirm1.UpdateRevisionLabels(version.ToString("F3", CultureInfo.InvariantCulture), tempFile.FileDescription);
+				this.flashConfirm1.UpdateRevisionLabels(this.connectedDevice.GetFullDriveRevAsString(), tempFile.FileDescription);
 				this.btnNext.Enabled = true;
 			}
 			else if (this.connectedDevice.Connected && tempFile != null && tempFile.FlashProductCode == this.connectedDevice.PeripheralFamily && tempFile.FlashVendorId == this.connectedDevice.PeripheralBrand)
 			{
-				decimal version = this.connectedDevice.PeripheralMajorRev + (this.connectedDevice.PeripheralMinorRev / (decimal)1000.0);
-				this.flashConfirm1.UpdateRevisionLabels(version.ToString("F3", CultureInfo.InvariantCulture), tempFile.FileDescription);
+				this.flashConfirm1.UpdateRevisionLabels(this.connectedDevice.GetFullPeripheralRevAsString(), tempFile.FileDescription);
 				this.btnNext.Enabled = true;
 			}
 			else
@@ -531,11 +529,11 @@ namespace PF520USBApp
 			{
 				// Port 0 addresses the drive; every file that does not match the drive goes to
 				// port 1, the peripheral.
-				this.flashProgress1.Port = 0;
+				this.flashProgress1.Port = DeviceType.HVAC;
 			}
 			else
 			{
-				this.flashProgress1.Port = 1;
+				this.flashProgress1.Port = DeviceType.Peripheral;
 			}
 
 			// Show the checkbox which will automatically return to the confirmation page once done with progress page.
@@ -565,11 +563,9 @@ namespace PF520USBApp
 		/// </summary>
 		private void UpdateTitle()
 		{
-			string version;
 			// The title always shows the drive revision, even while a peripheral file is being
 			// flashed.
-			var tempVersion = this.connectedDevice.DriveMajorRev + (this.connectedDevice.DriveMinorRev / (decimal)1000.0);
-			version = tempVersion.ToString("F3", CultureInfo.InvariantCulture);
+			string version = this.connectedDevice.GetFullDriveRevAsString();
 			if (this.tabControl1.SelectedTab == this.tabSelectFile)
 			{
 				this.Text = string.Format(CultureInfo.CurrentCulture, Resources.SelectFlashTitle, this.connectedDevice.DriveFamilyText, version);

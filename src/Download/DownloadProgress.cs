@@ -161,12 +161,11 @@ namespace PF520USBApp.Download
         private void DownloadDriveData(DoWorkEventArgs e, ref MessageResult result)
         {
             // send initialize drive before download
-            ushort[] valueToWrite = { (ushort)this.DownloadFile.FileDeviceDetails.DriveConfig };
+            ushort[] valueToWrite = { this.DownloadFile.FileDeviceDetails.DriveConfig };
             // This write happens before the Drive option is checked, so it is sent on every
             // download. Its outcome is never checked and does not affect result.
-            ushort[] register = { 0x4002 };
-            byte slaveAddress = 0;
-            DriveMessages.SendWriteRegisters(slaveAddress, register, valueToWrite);
+            ushort[] register = { (ushort)CommunicationHandler.Addresses.ConfigCode };
+            DriveMessages.SendWriteRegisters(DeviceType.HVAC, register, valueToWrite);
 
             // send parameter reset for EEPROM area
             if (UtilityMethods.IsBitSet(this.SelectedOptions, UploadDownloadOptions.Drive))
